@@ -96,4 +96,10 @@ namespace NetSwitch
             return l.Count == 0 ? "-" : string.Join(", ", l.ToArray());
         }
     }
+
+    /// <summary>Codici NetConnectionStatus di WMI usati dal programma.</summary>
+    public static class ConnectionStatus
+    {
+        public const int Disconnected = 0;
+    }
 }
