@@ -43,7 +43,6 @@ namespace NetSwitch
             };
             avatar.SetResourceReference(BackgroundProperty, "Subtle");
             glyph = UI.Icon("\uE839", 14, "Fg3");
-            glyph.HorizontalAlignment = HorizontalAlignment.Center;
             avatar.Child = glyph;
             header.Children.Add(avatar);
 

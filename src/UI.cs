@@ -35,7 +35,11 @@ namespace NetSwitch
         // Glifo che prende il colore dal contenitore (pulsanti).
         private static TextBlock Glyph(string glyph, double size)
         {
-            return new TextBlock { Text = glyph, FontFamily = IconFont, FontSize = size, VerticalAlignment = VerticalAlignment.Center };
+            return new TextBlock
+            {
+                Text = glyph, FontFamily = IconFont, FontSize = size,
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            };
         }
 
         public static Border Divider(Thickness margin)
@@ -89,7 +93,6 @@ namespace NetSwitch
         {
             var g = Glyph("\uE968", size * 0.55);
             g.Foreground = Brushes.White;
-            g.HorizontalAlignment = HorizontalAlignment.Center;
             var b = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(size / 4), Child = g };
             b.SetResourceReference(Border.BackgroundProperty, "Accent");
             return b;
