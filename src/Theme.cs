@@ -59,10 +59,10 @@ namespace NetSwitch
             app.Resources["Switch"] = SwitchStyle();
         }
 
-        // Pulsante piatto con angoli arrotondati; senza colore di testo il testo è bianco.
-        private static Style ButtonStyle(string bg, string fg, string hover)
+        // Controllo piatto: un bordo arrotondato con il contenuto al centro.
+        private static Style Flat(Type type, Thickness padding, object background, object foreground)
         {
-            var s = new Style(typeof(Button));
+            var s = new Style(type);
             var border = new FrameworkElementFactory(typeof(Border));
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
             border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
@@ -71,12 +71,21 @@ namespace NetSwitch
             content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             border.AppendChild(content);
-            s.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(typeof(Button)) { VisualTree = border }));
-            s.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(12, 5, 12, 6)));
+            s.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(type) { VisualTree = border }));
+            s.Setters.Add(new Setter(Control.PaddingProperty, padding));
             s.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
             s.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
-            s.Setters.Add(new Setter(Control.BackgroundProperty, bg == null ? (object)Brushes.Transparent : new DynamicResourceExtension(bg)));
-            s.Setters.Add(new Setter(Control.ForegroundProperty, fg == null ? (object)Brushes.White : new DynamicResourceExtension(fg)));
+            s.Setters.Add(new Setter(Control.BackgroundProperty, background));
+            s.Setters.Add(new Setter(Control.ForegroundProperty, foreground));
+            return s;
+        }
+
+        // Pulsante piatto; senza colore di testo il testo è bianco.
+        private static Style ButtonStyle(string bg, string fg, string hover)
+        {
+            var s = Flat(typeof(Button), new Thickness(12, 5, 12, 6),
+                bg == null ? (object)Brushes.Transparent : new DynamicResourceExtension(bg),
+                fg == null ? (object)Brushes.White : new DynamicResourceExtension(fg));
             var over = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             if (hover != null) over.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension(hover)));
             else over.Setters.Add(new Setter(UIElement.OpacityProperty, 0.88));
@@ -93,19 +102,7 @@ namespace NetSwitch
         // Segmento di una barra a schede: quello scelto ha lo sfondo della scheda.
         private static Style SegStyle()
         {
-            var s = new Style(typeof(RadioButton));
-            var border = new FrameworkElementFactory(typeof(Border));
-            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
-            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            border.SetValue(Border.PaddingProperty, new Thickness(8, 5, 8, 6));
-            var content = new FrameworkElementFactory(typeof(ContentPresenter));
-            content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            border.AppendChild(content);
-            s.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(typeof(RadioButton)) { VisualTree = border }));
-            s.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
-            s.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
-            s.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
-            s.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg2")));
+            var s = Flat(typeof(RadioButton), new Thickness(8, 5, 8, 6), Brushes.Transparent, new DynamicResourceExtension("Fg2"));
             var on = new Trigger { Property = ToggleButton.IsCheckedProperty, Value = true };
             on.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Card")));
             on.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
