@@ -1,8 +1,6 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 
 namespace NetSwitch
 {
@@ -10,10 +8,9 @@ namespace NetSwitch
     /// Scheda di un'interfaccia nella lista "Interfacce". Viene riusata a ogni aggiornamento
     /// (Update cambia testi e stati sul posto), così stato espanso e focus sopravvivono.
     /// </summary>
-    public class AdapterCard : Border
+    public class AdapterCard : Card
     {
-        private readonly StackPanel details;
-        private readonly TextBlock chevron, glyph, name, sub;
+        private readonly TextBlock glyph;
         private readonly TextBlock status, mode, ip, gateway, dns, mac, speed, speedLabel, description;
         private readonly Button edit, dhcp, applyCfg, save, toggle;
         private readonly Controller app;
@@ -22,51 +19,9 @@ namespace NetSwitch
         public AdapterCard(Flyout fly, Controller app)
         {
             this.app = app;
-            CornerRadius = new CornerRadius(6);
-            BorderThickness = new Thickness(1);
-            Margin = new Thickness(0, 0, 0, 6);
-            SetResourceReference(BackgroundProperty, "Card");
-            SetResourceReference(BorderBrushProperty, "CardBorder");
-
-            var stack = new StackPanel();
-            Child = stack;
-
-            var header = new Grid { Background = Brushes.Transparent, Cursor = Cursors.Hand };
-            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-            var avatar = new Border
-            {
-                Width = 30, Height = 30, CornerRadius = new CornerRadius(6),
-                Margin = new Thickness(12, 10, 10, 10)
-            };
-            avatar.SetResourceReference(BackgroundProperty, "Subtle");
             glyph = UI.Icon("\uE839", 14, "Fg3");
             avatar.Child = glyph;
-            header.Children.Add(avatar);
-
-            var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 8, 8, 8) };
-            name = UI.Text("", 13.5, "Fg", FontWeights.SemiBold);
-            info.Children.Add(name);
-            sub = UI.Text("", 12, "Fg2");
-            sub.Margin = new Thickness(0, 1, 0, 0);
-            info.Children.Add(sub);
-            Grid.SetColumn(info, 1);
-            header.Children.Add(info);
-
-            chevron = UI.Icon("\uE70D", 10, "Fg3");
-            chevron.Margin = new Thickness(6, 0, 14, 0);
-            Grid.SetColumn(chevron, 2);
-            header.Children.Add(chevron);
-
-            header.MouseEnter += delegate { SetResourceReference(BackgroundProperty, "CardHover"); };
-            header.MouseLeave += delegate { SetResourceReference(BackgroundProperty, "Card"); };
             header.MouseLeftButtonUp += delegate { fly.ToggleAdapterExpanded(adapter, this); };
-            stack.Children.Add(header);
-
-            details = new StackPanel { Margin = new Thickness(12, 0, 12, 12), Visibility = Visibility.Collapsed };
-            details.Children.Add(UI.Divider(new Thickness(0, 0, 0, 10)));
 
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(78) });
@@ -97,26 +52,15 @@ namespace NetSwitch
                 actions.Children.Add(b);
             }
             details.Children.Add(actions);
-            stack.Children.Add(details);
         }
 
+        /// <summary>Una riga di dettaglio il cui valore si copia con un clic.</summary>
         private static TextBlock AddRow(Flyout fly, Grid g, string label, out TextBlock l)
         {
-            int row = g.RowDefinitions.Count;
-            g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            l = UI.Text(label, 12, "Fg3");
-            l.Margin = new Thickness(0, 2, 0, 2);
-            Grid.SetRow(l, row);
-            g.Children.Add(l);
-            var v = UI.Text("", 12, "Fg");
-            v.TextWrapping = TextWrapping.Wrap;
-            v.Margin = new Thickness(0, 2, 0, 2);
+            var v = AddRow(g, label, "", out l);
             v.Cursor = Cursors.Hand;
             v.ToolTip = "Clic per copiare";
             v.MouseLeftButtonUp += delegate { fly.CopyToClipboard(v.Text); };
-            Grid.SetRow(v, row);
-            Grid.SetColumn(v, 1);
-            g.Children.Add(v);
             return v;
         }
 
@@ -147,16 +91,6 @@ namespace NetSwitch
             toggle.Content = a.AdminEnabled ? "Disattiva" : "Attiva";
             toggle.IsEnabled = !app.Busy;
             SetExpanded(expanded, false);
-        }
-
-        public void SetExpanded(bool expanded, bool animate)
-        {
-            bool was = details.Visibility == Visibility.Visible;
-            details.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
-            chevron.Text = expanded ? "\uE70E" : "\uE70D";
-            if (animate && expanded && !was)
-                details.BeginAnimation(OpacityProperty,
-                    new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)));
         }
     }
 }

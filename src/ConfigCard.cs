@@ -9,12 +9,20 @@ using System.Xml.Serialization;
 
 namespace NetSwitch
 {
-    public class ConfigCard : Border
+    /// <summary>
+    /// Frame shared by the cards of both lists: a clickable header (avatar, name, subtitle,
+    /// chevron) and a details panel below it. Subclasses fill the avatar, the texts and the details
+    /// and hook the header's click.
+    /// </summary>
+    public class Card : Border
     {
-        private readonly StackPanel details;
+        protected readonly Grid header;
+        protected readonly Border avatar;
+        protected readonly TextBlock name, sub;
+        protected readonly StackPanel details;
         private readonly TextBlock chevron;
 
-        public ConfigCard(Flyout fly, Controller app, SavedConfig c, int index, int count, bool expanded)
+        protected Card()
         {
             CornerRadius = new CornerRadius(6);
             BorderThickness = new Thickness(1);
@@ -27,23 +35,23 @@ namespace NetSwitch
 
             // A transparent background makes the whole header row hit-testable, not just the icon
             // and text.
-            var header = new Grid { Background = Brushes.Transparent, Cursor = Cursors.Hand };
+            header = new Grid { Background = Brushes.Transparent, Cursor = Cursors.Hand };
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var avatar = new Border
+            avatar = new Border
             {
                 Width = 30, Height = 30, CornerRadius = new CornerRadius(6),
                 Margin = new Thickness(12, 10, 10, 10)
             };
             avatar.SetResourceReference(BackgroundProperty, "Subtle");
-            avatar.Child = UI.Icon(c.Dhcp ? "\uE72C" : "\uE968", 14, "Accent");
             header.Children.Add(avatar);
 
             var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 8, 8, 8) };
-            info.Children.Add(UI.Text(c.Name, 13.5, "Fg", FontWeights.SemiBold));
-            var sub = UI.Text(c.Dhcp ? "DHCP (automatico)" : c.Address, 12, "Fg2");
+            name = UI.Text("", 13.5, "Fg", FontWeights.SemiBold);
+            info.Children.Add(name);
+            sub = UI.Text("", 12, "Fg2");
             sub.Margin = new Thickness(0, 1, 0, 0);
             info.Children.Add(sub);
             Grid.SetColumn(info, 1);
@@ -56,13 +64,55 @@ namespace NetSwitch
 
             header.MouseEnter += delegate { SetResourceReference(BackgroundProperty, "CardHover"); };
             header.MouseLeave += delegate { SetResourceReference(BackgroundProperty, "Card"); };
-            // Expansion is routed through the flyout rather than toggled locally, so the flyout
-            // decides the state of every card.
-            header.MouseLeftButtonUp += delegate { fly.ToggleConfigExpanded(c, this); };
             stack.Children.Add(header);
 
             details = new StackPanel { Margin = new Thickness(12, 0, 12, 12), Visibility = Visibility.Collapsed };
             details.Children.Add(UI.Divider(new Thickness(0, 0, 0, 10)));
+            stack.Children.Add(details);
+        }
+
+        /// <summary>Adds a label/value row to a two-column grid; returns the value, l is the label.</summary>
+        protected static TextBlock AddRow(Grid g, string label, string value, out TextBlock l)
+        {
+            int row = g.RowDefinitions.Count;
+            g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            l = UI.Text(label, 12, "Fg3");
+            l.Margin = new Thickness(0, 2, 0, 2);
+            Grid.SetRow(l, row);
+            g.Children.Add(l);
+            var v = UI.Text(value, 12, "Fg");
+            v.TextWrapping = TextWrapping.Wrap;
+            v.Margin = new Thickness(0, 2, 0, 2);
+            Grid.SetRow(v, row);
+            Grid.SetColumn(v, 1);
+            g.Children.Add(v);
+            return v;
+        }
+
+        public void SetExpanded(bool expanded, bool animate)
+        {
+            // The fade runs only when going from collapsed to visible, so re-expanding an already
+            // open card does not flash.
+            bool was = details.Visibility == Visibility.Visible;
+            details.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
+            chevron.Text = expanded ? "\uE70E" : "\uE70D";
+            if (animate && expanded && !was)
+                details.BeginAnimation(OpacityProperty,
+                    new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)));
+        }
+    }
+
+    public class ConfigCard : Card
+    {
+        public ConfigCard(Flyout fly, Controller app, SavedConfig c, int index, int count, bool expanded)
+        {
+            avatar.Child = UI.Icon(c.Dhcp ? "\uE72C" : "\uE968", 14, "Accent");
+            name.Text = c.Name;
+            sub.Text = c.Dhcp ? "DHCP (automatico)" : c.Address;
+
+            // Expansion is routed through the flyout rather than toggled locally, so the flyout
+            // decides the state of every card.
+            header.MouseLeftButtonUp += delegate { fly.ToggleConfigExpanded(c, this); };
 
             if (!c.Dhcp)
             {
@@ -71,9 +121,10 @@ namespace NetSwitch
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 // Address and DNS may hold several entries joined by ", "; each goes on its own
                 // line here.
-                AddRow(grid, "IP", c.Address.Replace(", ", "\n"));
-                AddRow(grid, "Gateway", string.IsNullOrWhiteSpace(c.Gateway) ? "-" : c.Gateway);
-                AddRow(grid, "DNS", c.DnsText.Length == 0 ? "-" : c.DnsText.Replace(", ", "\n"));
+                TextBlock label;
+                AddRow(grid, "IP", c.Address.Replace(", ", "\n"), out label);
+                AddRow(grid, "Gateway", string.IsNullOrWhiteSpace(c.Gateway) ? "-" : c.Gateway, out label);
+                AddRow(grid, "DNS", c.DnsText.Length == 0 ? "-" : c.DnsText.Replace(", ", "\n"), out label);
                 details.Children.Add(grid);
             }
             else
@@ -110,38 +161,9 @@ namespace NetSwitch
                 actions.Children.Add(b);
             }
             details.Children.Add(actions);
-            stack.Children.Add(details);
             // Applies the initial state without animation so cards rebuilt in the open state do
             // not fade in.
             SetExpanded(expanded, false);
-        }
-
-        private static void AddRow(Grid g, string label, string value)
-        {
-            int row = g.RowDefinitions.Count;
-            g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var l = UI.Text(label, 12, "Fg3");
-            l.Margin = new Thickness(0, 2, 0, 2);
-            Grid.SetRow(l, row);
-            g.Children.Add(l);
-            var v = UI.Text(value, 12, "Fg");
-            v.TextWrapping = TextWrapping.Wrap;
-            v.Margin = new Thickness(0, 2, 0, 2);
-            Grid.SetRow(v, row);
-            Grid.SetColumn(v, 1);
-            g.Children.Add(v);
-        }
-
-        public void SetExpanded(bool expanded, bool animate)
-        {
-            // The fade runs only when going from collapsed to visible, so re-expanding an already
-            // open card does not flash.
-            bool was = details.Visibility == Visibility.Visible;
-            details.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
-            chevron.Text = expanded ? "\uE70E" : "\uE70D";
-            if (animate && expanded && !was)
-                details.BeginAnimation(OpacityProperty,
-                    new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)));
         }
     }
 
