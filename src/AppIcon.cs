@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
@@ -7,6 +8,8 @@ namespace NetSwitch
     /// <summary>Icona della tray e pallini di stato del menù, disegnati in codice.</summary>
     public static class AppIcon
     {
+        private static readonly Dictionary<Color, Image> Dots = new Dictionary<Color, Image>();
+
         /// <summary>Quadrato blu con tre nodi collegati, come il logo del pannello.</summary>
         public static Icon App
         {
@@ -39,6 +42,9 @@ namespace NetSwitch
             Color c = a.IsConnected ? Color.FromArgb(0x2E, 0x9E, 0x44)
                 : a.AdminEnabled ? Color.FromArgb(0xD8, 0x9B, 0x08)
                 : Color.FromArgb(0x8A, 0x8A, 0x8A);
+            // Uno per colore: il menù li riusa a ogni apertura invece di crearne di nuovi.
+            Image dot;
+            if (Dots.TryGetValue(c, out dot)) return dot;
             var bmp = new Bitmap(16, 16);
             using (var g = Graphics.FromImage(bmp))
             using (var b = new SolidBrush(c))
@@ -46,7 +52,7 @@ namespace NetSwitch
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.FillEllipse(b, 4, 4, 8, 8);
             }
-            return bmp;
+            return Dots[c] = bmp;
         }
     }
 }

@@ -18,6 +18,9 @@ namespace NetSwitch
       private readonly Flyout flyout;
       private readonly DispatcherTimer debounce;
       private readonly Dispatcher dispatcher;
+      // Fonts of the tray menu, made once and not at every opening.
+      private readonly System.Drawing.Font menuFont = new System.Drawing.Font("Segoe UI", 9.5f);
+      private readonly System.Drawing.Font boldFont = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold);
       private bool startupEnabled;
       private bool refreshing;
       private bool pendingRefresh;
@@ -309,13 +312,16 @@ namespace NetSwitch
          WinForms.ToolStripManager.Renderer = new TrayMenuRenderer(Theme.IsDark);
          // The renderer is only used if the menu is set to take it from ToolStripManager.
          menu.RenderMode = WinForms.ToolStripRenderMode.ManagerRenderMode;
-         menu.Font = new System.Drawing.Font("Segoe UI", 9.5f);
+         menu.Font = menuFont;
 
          // The menu is rebuilt on every opening, so adapters, profiles and the Busy state are
          // current; the placeholder item exists so the first right-click opens the menu at all.
+         // The items of the previous opening are disposed, with their submenus and window handles.
+         var old = menu.Items.Cast<WinForms.ToolStripItem>().ToList();
          menu.Items.Clear();
+         foreach (var o in old) o.Dispose();
          var open = new WinForms.ToolStripMenuItem("Apri NetSwitch", null, (s, a) => flyout.ShowFlyout());
-         open.Font = new System.Drawing.Font(menu.Font, System.Drawing.FontStyle.Bold);
+         open.Font = boldFont;
          menu.Items.Add(open);
          menu.Items.Add(new WinForms.ToolStripSeparator());
 

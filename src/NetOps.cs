@@ -262,10 +262,10 @@ namespace NetSwitch
 
             using (Process p = Process.Start(psi))
             {
-                // Stderr is read asynchronously while stdout is read synchronously, so that a full
-                // pipe buffer on either stream cannot deadlock the child process.
+                // Both streams are read asynchronously, so that a full pipe buffer cannot deadlock the
+                // child process and a child that stalls with its output open still meets the timed wait.
                 Task<string> errTask = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
+                Task<string> outTask = p.StandardOutput.ReadToEndAsync();
                 // A 60-second limit: on timeout the process is killed and the output gathered so
                 // far is discarded.
                 if (!p.WaitForExit(60000))
@@ -273,6 +273,7 @@ namespace NetSwitch
                     try { p.Kill(); } catch { }
                     return new OpResult(false, "Timeout eseguendo: " + Path.GetFileName(file) + " " + args);
                 }
+                string output = outTask.Result;
                 string errors = errTask.Result;
                 // Success depends only on the exit code; output and errors are joined so that the
                 // caller gets netsh's own text.
