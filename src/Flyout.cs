@@ -119,7 +119,7 @@ namespace NetSwitch
             mainPage.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             mainPage.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            var header = new DockPanel { Margin = new Thickness(16, Gap, 8, 8) };
+            var header = new DockPanel { Margin = new Thickness(16, 12, 8, 8) };
             Button more = null;
             more = UI.IconButton("\uE712", "Altre opzioni", (s, e) => ShowMoreMenu(more));
             var refresh = UI.IconButton("\uE72C", "Aggiorna", (s, e) => { app.RefreshAsync(); Toast("Aggiornato"); });
@@ -131,7 +131,7 @@ namespace NetSwitch
             logo.Margin = new Thickness(-1, 0, 9, 0);
             logo.VerticalAlignment = VerticalAlignment.Center;
             header.Children.Add(logo);
-            var title = UI.Text("NetSwitch", Shadow, "Fg", FontWeights.SemiBold);
+            var title = UI.Text("NetSwitch", 14, "Fg", FontWeights.SemiBold);
             title.VerticalAlignment = VerticalAlignment.Center;
             header.Children.Add(title);
             mainPage.Children.Add(header);
@@ -144,13 +144,13 @@ namespace NetSwitch
             mainPage.Children.Add(tabs);
 
             // interfacce
-            var ifPanel = new StackPanel { Margin = new Thickness(16, 2, Gap, 16) };
+            var ifPanel = new StackPanel { Margin = new Thickness(16, 2, 12, 16) };
             var ifHeader = new DockPanel { Margin = new Thickness(2, 0, 0, 8) };
-            onlyConnected = UI.Switch(UI.Text("Solo connesse", Gap, "Fg2"));
+            onlyConnected = UI.Switch(UI.Text("Solo connesse", 12, "Fg2"));
             onlyConnected.Click += (s, e) => UpdateAdapters();
             DockPanel.SetDock(onlyConnected, Dock.Right);
             ifHeader.Children.Add(onlyConnected);
-            ifSummary = UI.Text("", Gap, "Fg2");
+            ifSummary = UI.Text("", 12, "Fg2");
             ifSummary.VerticalAlignment = VerticalAlignment.Center;
             ifHeader.Children.Add(ifSummary);
             ifPanel.Children.Add(ifHeader);
@@ -159,10 +159,10 @@ namespace NetSwitch
             ifScroll = UI.Scroll(ifPanel);
 
             // configurazioni
-            var cfgPanel = new StackPanel { Margin = new Thickness(16, 2, Gap, 16) };
+            var cfgPanel = new StackPanel { Margin = new Thickness(16, 2, 12, 16) };
             var newCfg = UI.IconTextButton("Btn", "\uE710", "Nuova configurazione", false, (s, e) => OpenConfigEditor(null, null));
             newCfg.HorizontalAlignment = HorizontalAlignment.Stretch;
-            newCfg.Padding = new Thickness(Gap, 8, Gap, 9);
+            newCfg.Padding = new Thickness(12, 8, 12, 9);
             newCfg.Margin = new Thickness(0, 0, 0, 8);
             cfgPanel.Children.Add(newCfg);
             cfgList = new StackPanel();
@@ -186,11 +186,11 @@ namespace NetSwitch
             snack = new Border
             {
                 VerticalAlignment = VerticalAlignment.Bottom,
-                Margin = new Thickness(Gap),
-                Padding = new Thickness(Gap, 9, 6, 9),
+                Margin = new Thickness(12),
+                Padding = new Thickness(12, 9, 6, 9),
                 CornerRadius = new CornerRadius(6),
                 BorderThickness = new Thickness(1),
-                Effect = new DropShadowEffect { BlurRadius = Gap, ShadowDepth = 2, Direction = 270, Opacity = 0.25 },
+                Effect = new DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Direction = 270, Opacity = 0.25 },
                 Visibility = Visibility.Collapsed,
             };
             snack.SetResourceReference(Border.BackgroundProperty, "MenuBg");
@@ -199,7 +199,7 @@ namespace NetSwitch
             snackGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             snackGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             snackGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            snackIcon = UI.Icon("\uE73E", Shadow, "Success");
+            snackIcon = UI.Icon("\uE73E", 14, "Success");
             snackIcon.VerticalAlignment = VerticalAlignment.Top;
             snackIcon.Margin = new Thickness(0, 2, 10, 0);
             snackIcon.RenderTransformOrigin = new Point(0.5, 0.5);
@@ -481,7 +481,7 @@ namespace NetSwitch
                 if (elements.Count == 0)
                 {
                     var none = UI.Text(only ? "Nessuna interfaccia connessa." : "Nessuna interfaccia trovata.", 12.5, "Fg2");
-                    none.Margin = new Thickness(2, Gap, 0, 0);
+                    none.Margin = new Thickness(2, 12, 0, 0);
                     ifList.Children.Add(none);
                 }
             }
@@ -731,7 +731,7 @@ namespace NetSwitch
             if (snack.Visibility != Visibility.Visible)
             {
                 snack.Visibility = Visibility.Visible;
-                var t = new TranslateTransform(0, Gap);
+                var t = new TranslateTransform(0, 12);
                 snack.RenderTransform = t;
                 var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
                 t.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(180)) { EasingFunction = ease });
