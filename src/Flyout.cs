@@ -14,7 +14,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using WinCursor = System.Windows.Forms.Cursor;
 using WinClipboard = System.Windows.Clipboard;
-using ProcessStart = System.Diagnostics.Process;
+using Process = System.Diagnostics.Process;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Windows.Size;
 using Point = System.Windows.Point;
@@ -524,7 +524,7 @@ namespace NetSwitch
                 // Each loop variable is copied into a local so every handler applies its own
                 // config. foreach capture was shared per loop in older C# compilers.
                 SavedConfig cc = c;
-                cm.Items.Add(MenuItem2(c.Name, c.Summary, (s, e) => app.ApplyConfig(a, cc)));
+                cm.Items.Add(MenuItemWithSubtitle(c.Name, c.Summary, (s, e) => app.ApplyConfig(a, cc)));
             }
             UI.ShowMenu(cm, target);
         }
@@ -544,7 +544,7 @@ namespace NetSwitch
             foreach (AdapterInfo a in ups)
             {
                 AdapterInfo aa = a;
-                var mi = MenuItem2(a.Name, a.Addresses.Count > 0 ? a.Addresses[0] : a.StatusText, (s, e) => app.ApplyConfig(aa, c));
+                var mi = MenuItemWithSubtitle(a.Name, a.Addresses.Count > 0 ? a.Addresses[0] : a.StatusText, (s, e) => app.ApplyConfig(aa, c));
                 var dot = new Ellipse { Width = 8, Height = 8 };
                 dot.SetResourceReference(Shape.FillProperty, a.IsConnected ? "Success" : "Amber");
                 mi.Icon = dot;
@@ -565,7 +565,7 @@ namespace NetSwitch
             return cm;
         }
 
-        private static MenuItem MenuItem2(string title, string subtitle, RoutedEventHandler click)
+        private static MenuItem MenuItemWithSubtitle(string title, string subtitle, RoutedEventHandler click)
         {
             var panel = new StackPanel();
             panel.Children.Add(UI.Text(title, 13, "Fg"));
@@ -590,7 +590,7 @@ namespace NetSwitch
             {
                 // The folder is created first so Explorer never opens on a missing path. Failures
                 // are ignored because this is only a convenience action.
-                try { Directory.CreateDirectory(ConfigStore.Folder); ProcessStart.Start("explorer.exe", "\"" + ConfigStore.Folder + "\""); }
+                try { Directory.CreateDirectory(ConfigStore.Folder); Process.Start("explorer.exe", "\"" + ConfigStore.Folder + "\""); }
                 catch { }
             }));
             cm.Items.Add(UI.MenuSeparator());
