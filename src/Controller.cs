@@ -325,31 +325,27 @@ namespace NetSwitch
          menu.Items.Add(open);
          menu.Items.Add(new WinForms.ToolStripSeparator());
 
-         foreach (var a0 in Adapters)
+         foreach (var ad in Adapters)
          {
-            // Local copies so each click handler captures its own adapter and not the loop
-            // variable.
-            var ad = a0;
-            string status = !a0.AdminEnabled ? "disattivata"
-               : !a0.IsConnected ? (a0.ConnectionStatus == ConnectionStatus.Disconnected ? "non connessa" : a0.StatusText.ToLowerInvariant())
-               : a0.Addresses.Count > 0 ? a0.Addresses[0] + (a0.Dhcp ? "  (DHCP)" : "")
+            string status = !ad.AdminEnabled ? "disattivata"
+               : !ad.IsConnected ? (ad.ConnectionStatus == ConnectionStatus.Disconnected ? "non connessa" : ad.StatusText.ToLowerInvariant())
+               : ad.Addresses.Count > 0 ? ad.Addresses[0] + (ad.Dhcp ? "  (DHCP)" : "")
                : "connessa";
-            var item = new WinForms.ToolStripMenuItem(Esc(a0.Name) + "    " + Esc(status));
-            item.Image = AppIcon.DotFor(a0);
+            var item = new WinForms.ToolStripMenuItem(Esc(ad.Name) + "    " + Esc(status));
+            item.Image = AppIcon.DotFor(ad);
 
             // Address changes need the adapter enabled; enabling and disabling only need no
             // operation running.
-            bool canEdit = a0.AdminEnabled && !Busy;
+            bool canEdit = ad.AdminEnabled && !Busy;
             var edit = new WinForms.ToolStripMenuItem("Imposta IP...", null, (s, x) => flyout.OpenApplyEditor(Fresh(ad))); edit.Enabled = canEdit;
             var dhcp = new WinForms.ToolStripMenuItem("Usa DHCP", null, (s, x) => UseDhcp(ad)); dhcp.Enabled = canEdit;
             var apply = new WinForms.ToolStripMenuItem("Applica configurazione");
             apply.Enabled = canEdit && Configs.Count > 0;
-            foreach (var c0 in Configs)
+            foreach (var cc in Configs)
             {
-               var cc = c0;
-               apply.DropDownItems.Add(new WinForms.ToolStripMenuItem(Esc(c0.Name) + "    " + Esc(c0.Summary), null, (s, x) => ApplyConfig(ad, cc)));
+               apply.DropDownItems.Add(new WinForms.ToolStripMenuItem(Esc(cc.Name) + "    " + Esc(cc.Summary), null, (s, x) => ApplyConfig(ad, cc)));
             }
-            var toggle = new WinForms.ToolStripMenuItem(a0.AdminEnabled ? "Disattiva" : "Attiva", null, (s, x) => SetEnabled(ad, !ad.AdminEnabled));
+            var toggle = new WinForms.ToolStripMenuItem(ad.AdminEnabled ? "Disattiva" : "Attiva", null, (s, x) => SetEnabled(ad, !ad.AdminEnabled));
             toggle.Enabled = !Busy;
 
             item.DropDownItems.AddRange(new WinForms.ToolStripItem[] { edit, dhcp, apply, new WinForms.ToolStripSeparator(), toggle });
@@ -359,15 +355,13 @@ namespace NetSwitch
 
          var cfgRoot = new WinForms.ToolStripMenuItem("Configurazioni salvate");
          if (Configs.Count == 0) { var none = new WinForms.ToolStripMenuItem("(nessuna)"); none.Enabled = false; cfgRoot.DropDownItems.Add(none); }
-         foreach (var c0 in Configs)
+         foreach (var cc in Configs)
          {
-            var cc = c0;
-            var byName = new WinForms.ToolStripMenuItem(Esc(c0.Name) + "    " + Esc(c0.Summary));
+            var byName = new WinForms.ToolStripMenuItem(Esc(cc.Name) + "    " + Esc(cc.Summary));
             // Disabled adapters are not offered as targets for a profile.
-            foreach (var a0 in Adapters.Where(x => x.AdminEnabled))
+            foreach (var ad in Adapters.Where(x => x.AdminEnabled))
             {
-               var ad = a0;
-               var applyTo = new WinForms.ToolStripMenuItem("Applica a " + Esc(a0.Name), AppIcon.DotFor(a0), (s, x) => ApplyConfig(ad, cc));
+               var applyTo = new WinForms.ToolStripMenuItem("Applica a " + Esc(ad.Name), AppIcon.DotFor(ad), (s, x) => ApplyConfig(ad, cc));
                applyTo.Enabled = !Busy;
                byName.DropDownItems.Add(applyTo);
             }

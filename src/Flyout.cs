@@ -521,10 +521,7 @@ namespace NetSwitch
             }
             foreach (SavedConfig c in app.Configs)
             {
-                // Each loop variable is copied into a local so every handler applies its own
-                // config. foreach capture was shared per loop in older C# compilers.
-                SavedConfig cc = c;
-                cm.Items.Add(MenuItemWithSubtitle(c.Name, c.Summary, (s, e) => app.ApplyConfig(a, cc)));
+                cm.Items.Add(MenuItemWithSubtitle(c.Name, c.Summary, (s, e) => app.ApplyConfig(a, c)));
             }
             UI.ShowMenu(cm, target);
         }
@@ -543,8 +540,7 @@ namespace NetSwitch
             }
             foreach (AdapterInfo a in ups)
             {
-                AdapterInfo aa = a;
-                var mi = MenuItemWithSubtitle(a.Name, a.Addresses.Count > 0 ? a.Addresses[0] : a.StatusText, (s, e) => app.ApplyConfig(aa, c));
+                var mi = MenuItemWithSubtitle(a.Name, a.Addresses.Count > 0 ? a.Addresses[0] : a.StatusText, (s, e) => app.ApplyConfig(a, c));
                 var dot = new Ellipse { Width = 8, Height = 8 };
                 dot.SetResourceReference(Shape.FillProperty, a.IsConnected ? "Success" : "Amber");
                 mi.Icon = dot;
