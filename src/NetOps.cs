@@ -420,8 +420,7 @@ namespace NetSwitch
         {
             try
             {
-                NetworkInterface ni = System.Linq.Enumerable.FirstOrDefault(
-                    NetworkInterface.GetAllNetworkInterfaces(),
+                NetworkInterface ni = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(
                     x => string.Equals(x.Name, ifName, StringComparison.OrdinalIgnoreCase));
                 // Matches on the connection name, not the GUID. Any exception, such as a missing
                 // IPv4 stack, counts as not DHCP.
