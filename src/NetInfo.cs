@@ -105,7 +105,7 @@ namespace NetSwitch
                 var over = list.Where(x => !x.AdminEnabled).Take(2).ToList();
                 if (over.Count > 0) { over[0].AdminEnabled = true; over[0].ConnectionStatus = 7;
                     if (over[0].Addresses.Count == 0) over[0].Addresses.Add("192.168.50.10/24"); }
-                if (over.Count > 1) { over[1].AdminEnabled = true; over[1].ConnectionStatus = 0;
+                if (over.Count > 1) { over[1].AdminEnabled = true; over[1].ConnectionStatus = ConnectionStatus.Disconnected;
                     over[1].Dhcp = true; }
             }
 
