@@ -41,7 +41,7 @@ namespace NetSwitch
                 {
                     Name = "VPN", Description = "TAP-Windows Adapter V9",
                     Guid = "{6A1C0E1F-0D3B-4C55-9B2E-1F00A0000004}", DeviceId = "4", Mac = "00-FF-2B-7A-11-04",
-                    AdminEnabled = false, ConnectionStatus = 0,
+                    AdminEnabled = false, ConnectionStatus = ConnectionStatus.Disconnected,
                     Addresses = new List<string> { "172.16.5.2/16" },
                 },
             };
